@@ -175,7 +175,7 @@ namespace ValtaTix
             connection.Headers.Add("X-PrintAgent-Key", _config.AgentKey);
 
             IHubProxy hub = connection.CreateHubProxy(HubName);
-            hub.On(JobsAvailableMethod, delegate
+            hub.On(JobsAvailableMethod, delegate ()
             {
                 Action handler = JobsAvailable;
                 if (handler == null)
