@@ -90,12 +90,17 @@ namespace ValtaTix
                 int nextBlock = 0;
                 printDocument.PrintPage += delegate(object sender, PrintPageEventArgs e)
                 {
-                    // Page sizes are in hundredths of an inch; the layout works in device pixels.
-                    e.Graphics.PageUnit = GraphicsUnit.Pixel;
-                    float width = e.MarginBounds.Width * e.Graphics.DpiX / 100f;
-                    float height = e.MarginBounds.Height * e.Graphics.DpiY / 100f;
+                    // Page sizes are in hundredths of an inch; the layout works in points here. Where the
+                    // printer reports no printable area, the page (margins are zero) is the area.
+                    RectangleF area = e.PageSettings.PrintableArea;
+                    if (area.Width <= 0)
+                    {
+                        area = e.MarginBounds;
+                    }
+
+                    e.Graphics.PageUnit = GraphicsUnit.Point;
                     float used;
-                    nextBlock = Draw(e.Graphics, width, document, nextBlock, height, out used);
+                    nextBlock = Draw(e.Graphics, area.Width * 0.72f, document, nextBlock, area.Height * 0.72f, out used);
                     e.HasMorePages = nextBlock < document.Blocks.Count;
                 };
 
@@ -104,13 +109,14 @@ namespace ValtaTix
         }
 
         /// <summary>
-        /// Lays out and draws the blocks from firstBlock down, in device pixels, and returns the index
-        /// of the first block that did not fit in height (Blocks.Count when all did). A block taller
-        /// than the page is drawn when it is first on it. used is how far down the drawing went.
+        /// Lays out and draws the blocks from firstBlock down, in the Graphics' units (points when
+        /// printing, pixels on a Bitmap), and returns the index of the first block that did not fit
+        /// in height (Blocks.Count when all did). A block taller than the page is drawn when it is
+        /// first on it. used is how far down the drawing went.
         /// </summary>
         internal static int Draw(Graphics graphics, float width, ReceiptDocument document, int firstBlock, float height, out float used)
         {
-            float cssPixel = graphics.DpiX / 96f;
+            float cssPixel = graphics.PageUnit == GraphicsUnit.Point ? 72f / 96f : graphics.DpiX / 96f;
             used = 0;
 
             int index = firstBlock;
