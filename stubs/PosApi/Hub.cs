@@ -98,8 +98,12 @@ namespace PosApi
 
             app.MapPost("signalr/abort", delegate(HttpRequest request)
             {
+                // Ends the connection's held poll too, as the client waits for it on stop.
                 HubClient removed;
-                Clients.TryRemove(request.Query["connectionToken"].ToString(), out removed);
+                if (Clients.TryRemove(request.Query["connectionToken"].ToString(), out removed))
+                {
+                    removed.Signals.Writer.TryComplete();
+                }
                 return Results.Ok();
             });
         }

@@ -26,6 +26,14 @@ namespace ValtaTix.Tests
         public const long AgentId = 1;
         public const string AgentKey = "front-desk-key";
 
+        static TestEnvironment()
+        {
+            // Mono closes its network-change socket when the last handler goes (LiveConnection.Stop),
+            // and the next socket that reuses its descriptor loses its reads. One handler for the
+            // whole run keeps that socket open.
+            System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += delegate { };
+        }
+
         public static string PosApiUrl
         {
             get { return Environment.GetEnvironmentVariable("POSAPI_URL"); }

@@ -38,6 +38,7 @@ namespace ValtaTix
                     { "Stop", null, (sender, args) => _runner.Stop() },
                     { "Poll Now", null, (sender, args) => _runner.PollNow() },
                     { "Open Logs", null, (sender, args) => OpenLogs() },
+                    new ToolStripMenuItem("Start with Windows", null, (sender, args) => ToggleAutoStart((ToolStripMenuItem)sender)) { Checked = AutoStartHelper.IsAutoStartEnabled() },
                     new ToolStripSeparator(),
                     { "Exit", null, (sender, args) => Exit() }
                 }
@@ -79,6 +80,12 @@ namespace ValtaTix
                 Directory.CreateDirectory(path);
             }
             Process.Start(path);
+        }
+
+        private void ToggleAutoStart(ToolStripMenuItem item)
+        {
+            AutoStartHelper.SetAutoStart(!item.Checked);
+            item.Checked = AutoStartHelper.IsAutoStartEnabled();
         }
 
         private void Exit()
