@@ -65,7 +65,8 @@ namespace PosApi
 
         public static void Main(string[] args)
         {
-            _agents = JsonSerializer.Deserialize<List<Agent>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "agents.json")));
+            JsonSerializerOptions fileOptions = new JsonSerializerOptions { ReadCommentHandling = JsonCommentHandling.Skip };
+            _agents = JsonSerializer.Deserialize<List<Agent>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "agents.json")), fileOptions);
 
             WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
