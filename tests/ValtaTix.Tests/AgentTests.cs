@@ -65,6 +65,9 @@ namespace ValtaTix.Tests
             TestEnvironment.WaitForJobStatus(client, jobId, PrintJobStatuses.Printed);
             Assert.Contains("{\"JobId\":" + jobId + ",\"PrinterName\":\"ReceiptPrinter\",\"Status\":\"Printed\"", History());
             Assert.Equal("Polling only", _status.Connection);
+
+            // Between polls the main window shows "Running", not "Running - processing".
+            TestEnvironment.WaitUntil(delegate { return !_status.IsProcessing; }, TimeSpan.FromSeconds(5));
         }
 
         [Fact]

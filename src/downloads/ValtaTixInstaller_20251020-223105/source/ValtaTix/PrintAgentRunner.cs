@@ -208,7 +208,7 @@ namespace ValtaTix
                     pollAgain = pollAgain || _pollRequested;
                     _pollRequested = false;
                 }
-                PublishStatus();
+                UpdateStatus(_status.LastMessage);
             }
 
             if (pollAgain) PollNow();
