@@ -63,7 +63,7 @@ namespace ValtaTix
                 "&agentKey=" + Uri.EscapeDataString(_config.AgentKey);
 
             if (date.HasValue)
-                url += "&date=" + date.Value.ToString("yyyy-MM-dd");
+                url += "&date=" + date.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 
             if (allPrinters)
                 url += "&allPrinters=true";

@@ -158,6 +158,20 @@ namespace ValtaTix.Tests
             Assert.False(all.Single(j => j.JobId == other).IsOwnPrinter);
             Assert.Empty(await client.ListJobsAsync(DateTime.UtcNow.Date.AddDays(-1), true));
 
+            // The date goes to PosApi as a Gregorian date whatever the machine's calendar.
+            System.Globalization.CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            Task<List<PrintAgentJobListItem>> listed;
+            try
+            {
+                listed = client.ListJobsAsync(DateTime.UtcNow.Date);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Contains(await listed, j => j.JobId == own);
+
             int failed = mine.Count(j => j.Status == PrintJobStatuses.Failed);
             AgentActionResult retryAll = await client.RetryAllFailedAsync();
 
