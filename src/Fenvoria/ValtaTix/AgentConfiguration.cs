@@ -16,7 +16,7 @@ namespace ValtaTix
         public string LogPath { get; private set; }
 
         // SignalR-driven wake path. ConnectionMode values come from
-        // AgentConnectionModes (Live | ApiOnly). SafetyPollSeconds is the
+        // AgentConnectionModes (Live | Polling). SafetyPollSeconds is the
         // floor timer that runs alongside the hub when live, so a missed
         // push or hub restart still gets swept within ~a minute.
         public string ConnectionMode { get; private set; }

@@ -16,7 +16,7 @@ namespace ValtaTix
         public string LogPath { get; set; }
 
         // Live = subscribe to the hub for instant push wakeups, with a floor
-        // safety poll. ApiOnly = polling only, no hub.
+        // safety poll. Polling = polling only, no hub.
         public string ConnectionMode { get; set; }
         public int SafetyPollSeconds { get; set; }
 
