@@ -61,7 +61,7 @@ namespace ValtaTix
                 MaxJobsPerPoll = ParseInt(ConfigurationManager.AppSettings["MaxJobsPerPoll"], 1),
                 LogPath = ConfigurationManager.AppSettings["LogPath"],
                 ConnectionMode = ConfigurationManager.AppSettings["ConnectionMode"],
-                SafetyPollSeconds = ParseInt(ConfigurationManager.AppSettings["SafetyPollSeconds"], 60)
+                SafetyPollSeconds = ParseInt(ConfigurationManager.AppSettings["SafetyPollSeconds"], AgentConnectionModes.DefaultSafetyPollSeconds)
             });
         }
 
@@ -89,8 +89,8 @@ namespace ValtaTix
             if (s.LogPath != null) s.LogPath = s.LogPath.Trim();
 
             s.ConnectionMode = AgentConnectionModes.Normalize(s.ConnectionMode);
-            if (s.SafetyPollSeconds == 0) s.SafetyPollSeconds = 60;
-            s.SafetyPollSeconds = Math.Max(15, Math.Min(300, s.SafetyPollSeconds));
+            if (s.SafetyPollSeconds == 0) s.SafetyPollSeconds = AgentConnectionModes.DefaultSafetyPollSeconds;
+            s.SafetyPollSeconds = Math.Max(AgentConnectionModes.MinSafetyPollSeconds, Math.Min(AgentConnectionModes.MaxSafetyPollSeconds, s.SafetyPollSeconds));
 
             return s;
         }

@@ -353,7 +353,7 @@ namespace ValtaTix
                 new KeyValuePair<string, string>("Polling", "Polling only - check for jobs every poll interval")
             }, settings.ConnectionMode, "Live uses a SignalR connection to PosApi. Whenever it is down the agent polls on its own.");
             _pollIntervalInput = AddTextField(fields, "Poll interval (seconds):", settings.PollIntervalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + MinPollSeconds.ToString() + " to " + MaxPollSeconds.ToString() + " seconds. In Live mode this is used while the live connection is down.", true);
-            _safetyPollInput = AddTextField(fields, "Safety poll while live (seconds):", settings.SafetyPollSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + 15.ToString() + " to " + 300.ToString() + " seconds. Catches any job whose signal was missed.", true);
+            _safetyPollInput = AddTextField(fields, "Safety poll while live (seconds):", settings.SafetyPollSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + AgentConnectionModes.MinSafetyPollSeconds.ToString() + " to " + AgentConnectionModes.MaxSafetyPollSeconds.ToString() + " seconds. Catches any job whose signal was missed.", true);
             _maxJobsPerPollInput = AddTextField(fields, "Max jobs per poll:", settings.MaxJobsPerPoll.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + MinJobsPerPoll.ToString() + " to " + MaxJobsPerPoll.ToString() + ". Receipt printers usually stay at 1.", true);
             _logPathInput = AddTextField(fields, "Log folder (optional):", settings.LogPath ?? string.Empty, "Leave blank to use the default %LocalAppData%\\ValtaTix\\Logs.");
 
@@ -544,9 +544,9 @@ namespace ValtaTix
 
             int safetyPollSeconds;
             if (!int.TryParse(_safetyPollInput.Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out safetyPollSeconds)
-                || safetyPollSeconds < 15 || safetyPollSeconds > 300)
+                || safetyPollSeconds < AgentConnectionModes.MinSafetyPollSeconds || safetyPollSeconds > AgentConnectionModes.MaxSafetyPollSeconds)
             {
-                ShowWarning("Safety poll must be between " + 15 + " and " + 300 + " seconds.");
+                ShowWarning("Safety poll must be between " + AgentConnectionModes.MinSafetyPollSeconds + " and " + AgentConnectionModes.MaxSafetyPollSeconds + " seconds.");
                 return;
             }
 
