@@ -91,7 +91,7 @@ namespace ValtaTix
                     if (rec == null)
                         continue;
 
-                    if (rec.Status != "Printed")
+                    if (rec.Status != PrintJobStatuses.Printed)
                         continue;
 
                     if (rec.Timestamp < cutoff)

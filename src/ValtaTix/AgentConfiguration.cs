@@ -22,7 +22,7 @@ namespace ValtaTix
         public string ConnectionMode { get; private set; }
         public int SafetyPollSeconds { get; private set; }
 
-        public bool IsLive { get { return ConnectionMode == "Live"; } }
+        public bool IsLive { get { return ConnectionMode == AgentConnectionModes.Live; } }
 
         public static AgentConfiguration Load()
         {

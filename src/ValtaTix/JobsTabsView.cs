@@ -165,11 +165,11 @@ namespace ValtaTix
 
             foreach (var job in jobs ?? new List<PrintAgentJobListItem>())
             {
-                if (job.Status == "Failed")
+                if (job.Status == PrintJobStatuses.Failed)
                 {
                     failed.Add(job);
                 }
-                else if (job.Status == "Printed")
+                else if (job.Status == PrintJobStatuses.Printed)
                 {
                     printed.Add(job);
                 }

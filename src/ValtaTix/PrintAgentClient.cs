@@ -32,7 +32,7 @@ namespace ValtaTix
                 "&agentId=" + _config.AgentId +
                 "&agentKey=" + Uri.EscapeDataString(_config.AgentKey) +
                 "&maxJobs=" + _config.MaxJobsPerPoll +
-                "&formats=" + "ReceiptJson";
+                "&formats=" + PrintPayloadFormats.ReceiptJson;
 
             ApiResponse<List<PrintAgentPollResponse>> response = await GetAsync<List<PrintAgentPollResponse>>(url, "PrintAgent/Poll");
 

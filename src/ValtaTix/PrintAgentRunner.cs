@@ -221,25 +221,25 @@ namespace ValtaTix
             {
                 WriteLog("Job " + job.JobId + " was already printed on this PC; not printing it again, re-sending Printed.");
                 await ReportPrintedAsync(job);
-                UpdateStatus("Job " + job.JobId + " already printed", true, job, "Printed");
+                UpdateStatus("Job " + job.JobId + " already printed", true, job, PrintJobStatuses.Printed);
                 return;
             }
 
             try
             {
                 WriteLog("Printing job " + job.JobId + " to " + job.PrinterName);
-                UpdateStatus("Printing job " + job.JobId, true, job, "Printing");
-                await _client.UpdateStatusAsync(job, "Printing", null);
+                UpdateStatus("Printing job " + job.JobId, true, job, PrintJobStatuses.Printing);
+                await _client.UpdateStatusAsync(job, PrintJobStatuses.Printing, null);
 
                 await Task.Run(() => _processor.Print(job));
             }
             catch (Exception ex)
             {
-                WriteHistory(job, "Failed", ex.Message);
+                WriteHistory(job, PrintJobStatuses.Failed, ex.Message);
                 WriteLog("Failed job " + job.JobId + ": " + ex.ToString());
-                UpdateStatus("Failed job " + job.JobId + ": " + ex.Message, true, job, "Failed");
+                UpdateStatus("Failed job " + job.JobId + ": " + ex.Message, true, job, PrintJobStatuses.Failed);
 
-                try { await _client.UpdateStatusAsync(job, "Failed", ex.Message); }
+                try { await _client.UpdateStatusAsync(job, PrintJobStatuses.Failed, ex.Message); }
                 catch (Exception statusEx)
                 {
                     WriteLog("Unable to update failed status for job " + job.JobId + ": " + statusEx.ToString());
@@ -248,9 +248,9 @@ namespace ValtaTix
             }
 
             MarkPrintedHere(job.JobId);
-            WriteHistory(job, "Printed", null);
+            WriteHistory(job, PrintJobStatuses.Printed, null);
             WriteLog("Printed job " + job.JobId);
-            UpdateStatus("Printed job " + job.JobId, true, job, "Printed");
+            UpdateStatus("Printed job " + job.JobId, true, job, PrintJobStatuses.Printed);
             await ReportPrintedAsync(job);
         }
 
@@ -261,13 +261,13 @@ namespace ValtaTix
         {
             try
             {
-                await _client.UpdateStatusAsync(job, "Printed", null);
+                await _client.UpdateStatusAsync(job, PrintJobStatuses.Printed, null);
                 _outbox.Remove(job.JobId);
             }
             catch (Exception ex) when (IsTransient(ex))
             {
                 // PosApi is unreachable: keep the report and send it when it is back.
-                _outbox.Add(job.JobId, "Printed");
+                _outbox.Add(job.JobId, PrintJobStatuses.Printed);
                 WriteLog("Job " + job.JobId + " printed but its status could not be reported (" + ex.Message + "); will retry. It will not be printed again.");
             }
             catch (Exception ex)

@@ -12,13 +12,13 @@ namespace ValtaTix
             string title = "Synergy Print Job " + job.JobId;
 
             // Structured receipts are drawn; everything else is sent as a literal device stream.
-            if (IsPayloadFormat(job, "ReceiptJson"))
+            if (IsPayloadFormat(job, PrintPayloadFormats.ReceiptJson))
             {
                 ReceiptDocumentPrinter.Print(job.PrinterName, job.Payload, title);
                 return;
             }
 
-            if (IsPayloadFormat(job, "Html"))
+            if (IsPayloadFormat(job, PrintPayloadFormats.Html))
             {
                 // HTML tickets are no longer printed; fail rather than print markup on a ticket.
                 throw new InvalidOperationException(
@@ -36,9 +36,9 @@ namespace ValtaTix
                 throw new InvalidOperationException("Print payload is empty.");
             }
 
-            string payloadFormat = string.IsNullOrWhiteSpace(job.PayloadFormat) ? "RawText" : job.PayloadFormat;
+            string payloadFormat = string.IsNullOrWhiteSpace(job.PayloadFormat) ? PrintPayloadFormats.RawText : job.PayloadFormat;
 
-            if (payloadFormat.Equals("Base64Raw", StringComparison.OrdinalIgnoreCase))
+            if (payloadFormat.Equals(PrintPayloadFormats.Base64Raw, StringComparison.OrdinalIgnoreCase))
             {
                 return Convert.FromBase64String(job.Payload);
             }

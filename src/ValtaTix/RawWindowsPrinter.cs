@@ -349,8 +349,8 @@ namespace ValtaTix
             _clubIdInput = AddTextField(fields, "Club ID:", settings.ClubId.ToString(System.Globalization.CultureInfo.InvariantCulture), "Must match GF_PrintAgent.ClubId. Integer greater than zero.", true);
             _connectionModeInput = AddChoiceField(fields, "Connection mode:", new[]
             {
-                new KeyValuePair<string, string>("Live", "Live - print as soon as a job is queued (polling stays on as the fail-safe)"),
-                new KeyValuePair<string, string>("Polling", "Polling only - check for jobs every poll interval")
+                new KeyValuePair<string, string>(AgentConnectionModes.Live, "Live - print as soon as a job is queued (polling stays on as the fail-safe)"),
+                new KeyValuePair<string, string>(AgentConnectionModes.Polling, "Polling only - check for jobs every poll interval")
             }, settings.ConnectionMode, "Live uses a SignalR connection to PosApi. Whenever it is down the agent polls on its own.");
             _pollIntervalInput = AddTextField(fields, "Poll interval (seconds):", settings.PollIntervalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + MinPollSeconds.ToString() + " to " + MaxPollSeconds.ToString() + " seconds. In Live mode this is used while the live connection is down.", true);
             _safetyPollInput = AddTextField(fields, "Safety poll while live (seconds):", settings.SafetyPollSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "Allowed range: " + AgentConnectionModes.MinSafetyPollSeconds.ToString() + " to " + AgentConnectionModes.MaxSafetyPollSeconds.ToString() + " seconds. Catches any job whose signal was missed.", true);
