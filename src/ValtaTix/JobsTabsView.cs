@@ -143,7 +143,7 @@ namespace ValtaTix
                 return;
             }
 
-            DateTime? date = _datePicker == null ? (DateTime?)null : _datePicker.SelectedDate;
+            DateTime? date = _datePicker == null ? null : _datePicker.SelectedDate;
             bool allPrinters = _printerScope != null && _printerScope.SelectedIndex == 1;
 
             try
@@ -549,9 +549,7 @@ namespace ValtaTix
                 get
                 {
                     // Created at is UTC on the server; show HH:mm:ss in local time.
-                    DateTime utc = Source.CreatedAt;
-                    DateTime local = utc.ToLocalTime();
-                    return local.ToString("HH:mm:ss");
+                    return Source.CreatedAt.ToLocalTime().ToString("HH:mm:ss");
                 }
             }
 

@@ -352,7 +352,7 @@ namespace ValtaTix
                 IsProcessing = _isProcessing,
                 LastPollAt = updatePollTime ? System.DateTime.Now : _status.LastPollAt,
                 LastMessage = message,
-                LastJobId = job == null ? _status.LastJobId : (long?)job.JobId,
+                LastJobId = job == null ? _status.LastJobId : job.JobId,
                 LastPrinterName = job == null ? _status.LastPrinterName : job.PrinterName,
                 LastJobStatus = jobStatus ?? _status.LastJobStatus,
                 Connection = ConnectionLabel()
