@@ -286,7 +286,7 @@ namespace ValtaTix
                 try
                 {
                     await _client.UpdateStatusAsync(new PrintAgentPollResponse { JobId = pending.JobId }, pending.Status, null);
-                    _outbox.Remove(pending.JobId);
+                    _outbox.Remove(pending);
                     WriteLog("Sent delayed " + pending.Status + " report for job " + pending.JobId + ".");
                 }
                 catch (Exception ex) when (IsTransient(ex))
@@ -297,7 +297,7 @@ namespace ValtaTix
                 catch (Exception ex)
                 {
                     // PosApi will not accept it any more; keeping it would retry forever.
-                    _outbox.Remove(pending.JobId);
+                    _outbox.Remove(pending);
                     WriteLog("Dropped delayed report for job " + pending.JobId + "; PosApi refused it: " + ex.Message);
                 }
             }

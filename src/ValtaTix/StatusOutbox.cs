@@ -63,6 +63,20 @@ namespace ValtaTix
         }
 
         /// <summary>
+        /// Removes an entry taken from Snapshot(), unless a newer report for its job has replaced it.
+        /// </summary>
+        public void Remove(PendingStatusReport report)
+        {
+            lock (_sync)
+            {
+                if (_items.Remove(report))
+                {
+                    Save();
+                }
+            }
+        }
+
+        /// <summary>
         /// A copy of the pending items, so the caller can drain it while Add()/Remove() keep
         /// working - a report that lands mid-drain must not be lost.
         /// </summary>

@@ -122,6 +122,14 @@ namespace ValtaTix.Tests
             TestEnvironment.WaitUntil(delegate { return new StatusOutbox(_logPath).Count == 0; }, Patience);
             Thread.Sleep(1000);
             Assert.Equal(0, TestEnvironment.CountCapturesOf(payload));
+
+            // A newer report for a job, added while an older one is being sent, stays queued.
+            StatusOutbox draining = new StatusOutbox(TestEnvironment.NewFolder());
+            draining.Add(jobId, PrintJobStatuses.Failed);
+            PendingStatusReport sent = draining.Snapshot()[0];
+            draining.Add(jobId, PrintJobStatuses.Printed);
+            draining.Remove(sent);
+            Assert.Equal(PrintJobStatuses.Printed, draining.Snapshot().Single().Status);
         }
 
         [Fact]
