@@ -346,17 +346,20 @@ namespace ValtaTix
 
         private void UpdateStatus(string message, bool updatePollTime = false, PrintAgentPollResponse job = null, string jobStatus = null)
         {
-            _status = new PrintAgentStatusSnapshot
+            lock (_syncRoot)
             {
-                IsRunning = _isRunning,
-                IsProcessing = _isProcessing,
-                LastPollAt = updatePollTime ? System.DateTime.Now : _status.LastPollAt,
-                LastMessage = message,
-                LastJobId = job == null ? _status.LastJobId : job.JobId,
-                LastPrinterName = job == null ? _status.LastPrinterName : job.PrinterName,
-                LastJobStatus = jobStatus ?? _status.LastJobStatus,
-                Connection = ConnectionLabel()
-            };
+                _status = new PrintAgentStatusSnapshot
+                {
+                    IsRunning = _isRunning,
+                    IsProcessing = _isProcessing,
+                    LastPollAt = updatePollTime ? System.DateTime.Now : _status.LastPollAt,
+                    LastMessage = message,
+                    LastJobId = job == null ? _status.LastJobId : job.JobId,
+                    LastPrinterName = job == null ? _status.LastPrinterName : job.PrinterName,
+                    LastJobStatus = jobStatus ?? _status.LastJobStatus,
+                    Connection = ConnectionLabel()
+                };
+            }
             PublishStatus();
         }
 
