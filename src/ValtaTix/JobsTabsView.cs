@@ -24,6 +24,9 @@ namespace ValtaTix
         private readonly DatePicker _datePicker;
         private readonly ComboBox _printerScope;
 
+        // Counts refreshes, so a response for an older filter that arrives late is not shown.
+        private int _refreshCount;
+
         public JobsTabsView(PrintAgentRunner runner)
         {
             _runner = runner;
@@ -145,15 +148,22 @@ namespace ValtaTix
 
             DateTime? date = _datePicker == null ? null : _datePicker.SelectedDate;
             bool allPrinters = _printerScope != null && _printerScope.SelectedIndex == 1;
+            int refresh = ++_refreshCount;
 
             try
             {
                 var jobs = await _runner.Client.ListJobsAsync(date, allPrinters);
-                ApplyJobs(jobs);
+                if (refresh == _refreshCount)
+                {
+                    ApplyJobs(jobs);
+                }
             }
             catch (Exception ex)
             {
-                ShowMessage("Could not load jobs: " + ex.Message, isError: true);
+                if (refresh == _refreshCount)
+                {
+                    ShowMessage("Could not load jobs: " + ex.Message, isError: true);
+                }
             }
         }
 
